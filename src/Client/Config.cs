@@ -52,8 +52,14 @@ namespace PortablePersonality.Client
          m_eventLog = new EventLog();
          m_eventLog.Source = c_eventLogSource;
          // Zero days is only allowed with OverwriteAsNeeded, so old entries are dropped as soon as
-         // the log is full.
-         m_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+         // the log is full. Mono's event logs don't support it; Config goes on without.
+         try
+         {
+            m_eventLog.ModifyOverflowPolicy(OverflowAction.OverwriteAsNeeded, 0);
+         }
+         catch (NotSupportedException)
+         {
+         }
 
           // Paths hang off the current directory, so the service must start in its install folder
           // or the template check below fails.

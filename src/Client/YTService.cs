@@ -344,11 +344,11 @@ namespace PortablePersonality.Client
                     foreach ( ClientInfo client in clients )
                     {
                         P2Api.Instance.RelayServiceUri( client.GUID,
-                                                        "YouTube Music",
-                                                        "Check out video clips of your favorite songs ",
-                                                        "Example Labs",
+                                                        Config.SERVICE_NAME_FOR_P2,
+                                                        Config.SERVICE_DESCRIPTION_FOR_P2,
+                                                        Config.PUBLISHER_FOR_P2,
                                                         new System.Uri( fullServicePath ),
-                                                        "MusicClips",
+                                                        Config.LABEL_FOR_P2,
                                                         Config.Instance.Icon );
                     }
                 }
