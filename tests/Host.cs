@@ -21,7 +21,7 @@ namespace PortablePersonality.Tests
     /// </summary>
     static class Host
     {
-        public static readonly StringBuilder Log = new StringBuilder();
+        public static readonly Recorder Log = new Recorder();
         public static readonly StringWriter P2Output = new StringWriter();
         public static readonly P2Service P2;
         public static readonly StartedService Service;
@@ -32,7 +32,7 @@ namespace PortablePersonality.Tests
             RegistryKey key = Registry.LocalMachine.CreateSubKey( @"System\CurrentControlSet\Services\P2YouTubeMusic" );
             key.SetValue( "localHtdocsFolder", Path.GetFullPath( "htdocs" ) );
             key.SetValue( "serviceURL", "http://localhost:8080/yt" );
-            Trace.Listeners.Add( new Recorder() );
+            Trace.Listeners.Add( Log );
             if ( Directory.Exists( "youTubeService/profiles" ) )
                 Directory.Delete( "youTubeService/profiles", true );
             Directory.CreateDirectory( "youTubeService/profiles" );
@@ -55,8 +55,7 @@ namespace PortablePersonality.Tests
 
         public static bool Logged( string text )
         {
-            lock ( Log )
-                return Log.ToString().Contains( text );
+            return Log.ToString().Contains( text );
         }
 
         public static bool Printed( string text )
@@ -64,18 +63,29 @@ namespace PortablePersonality.Tests
             return P2Output.ToString().Contains( text );
         }
 
-        private class Recorder : TraceListener
+        /// <summary>
+        /// Touches nothing static of Host, whose initializer may still be running when the service logs.
+        /// </summary>
+        public class Recorder : TraceListener
         {
             public override void Write( string message )
             {
-                lock ( Log )
-                    Log.Append( message );
+                lock ( m_text )
+                    m_text.Append( message );
             }
 
             public override void WriteLine( string message )
             {
                 Write( message + "\n" );
             }
+
+            public override string ToString()
+            {
+                lock ( m_text )
+                    return m_text.ToString();
+            }
+
+            private StringBuilder m_text = new StringBuilder();
         }
     }
 

@@ -43,11 +43,11 @@ namespace PortablePersonality.Tests
         public void Synchronized_RemembersTheDeviceAndRequestsTheProfile_WhosePageIsRelayedToIt()
         {
             Host.P2.Execute( "synchronized AliceLaptop alice" );
+            Host.WaitFor( () => Host.Printed( "RequestCleanProfiles: \"alice\"" ) );
             Host.WaitFor( () => Host.Printed( "RelayServiceUri: client 0a11ce00-0000-4000-8000-000000000002, name \"YouTube Music\", " +
                 "description \"Check out video clips of your favorite songs \", publisher \"Sample Labs\", " +
                 "URI http://localhost:8080/yt/" + Config.Instance.P2Guid + "_alice.html, label \"MusicClips\", icon " +
                 Config.Instance.Icon.Length + " bytes" ) );
-            Assert.True( Host.Printed( "RequestCleanProfiles: \"alice\"" ) );
         }
 
         [Fact]
@@ -55,8 +55,8 @@ namespace PortablePersonality.Tests
         {
             Host.P2.Execute( "updated bob BobTablet" );
             Host.P2.Execute( "message hello there" );
-            Host.P2.Execute( "distributed carol CarolPhone" );
-            Host.WaitFor( () => Host.Service.Devices( "carol" ).Exists( device => device.FriendlyName == "CarolPhone" ) );
+            Host.P2.Execute( "distributed carol BobTablet" );
+            Host.WaitFor( () => Host.Service.Devices( "carol" ).Contains( s_bobTablet ) );
             Assert.True( Host.Logged( "Profile bob was updated by \"BobTablet\"" ) );
             Assert.True( Host.Logged( "Received message: hello there" ) );
         }
@@ -71,8 +71,7 @@ namespace PortablePersonality.Tests
             Host.WaitFor( () => Host.Logged( "Not connected with a P2 Service" ) );
 
             Host.P2.Execute( "online" );
-            Host.WaitFor( () => Host.Logged( "Not connected with a P2 Service" ) &&
-                                Host.Log.ToString().LastIndexOf( "Connected with P2 Service" ) > Host.Log.ToString().LastIndexOf( "Not connected" ) );
+            Host.WaitFor( () => Host.Log.ToString().LastIndexOf( "Connected with P2 Service" ) > Host.Log.ToString().LastIndexOf( "Not connected" ) );
         }
 
         [Fact]
