@@ -41,11 +41,6 @@ namespace PortablePersonality.Protocol
         /// <summary>
         /// Lists of account names travel as one field, a name a line.
         /// </summary>
-        public static string JoinNames( string[] accountNames )
-        {
-            return string.Join( "\n", accountNames );
-        }
-
         public static string[] SplitNames( string field )
         {
             return field.Length == 0 ? new string[0] : field.Split( '\n' );
