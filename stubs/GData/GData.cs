@@ -51,20 +51,16 @@ namespace MyGoogle.GData.YouTube
     {
         public YouTubeService( string applicationName )
         {
-            m_applicationName = applicationName;
         }
 
         public YouTubeFeed Query( YouTubeFeedQuery query )
         {
             WebClient client = new WebClient();
-            client.Headers[HttpRequestHeader.UserAgent] = m_applicationName;
             client.Encoding = System.Text.Encoding.UTF8;
             XmlDocument feed = new XmlDocument();
             feed.LoadXml( client.DownloadString( query.Uri ) );
             return new YouTubeFeed( feed );
         }
-
-        private string m_applicationName;
     }
 
     public class YouTubeFeed

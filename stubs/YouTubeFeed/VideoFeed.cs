@@ -57,7 +57,7 @@ namespace YouTubeFeedStandIn
                 if ( count == maxResults || !( HoldsAll( clip[0], words ) || HoldsAll( clip[1], words ) ) )
                     continue;
                 count++;
-                feed.Append( "<entry><title>" + SecurityElement.Escape( clip[0] ) + "</title><media:group>" +
+                feed.Append( "<entry><media:group>" +
                              "<media:title>" + SecurityElement.Escape( clip[0] ) + "</media:title>" +
                              "<media:description>" + SecurityElement.Escape( clip[1] ) + "</media:description>" +
                              "<media:player url=\"" + SecurityElement.Escape( clip[2] ) + "\" />" +
