@@ -36,6 +36,7 @@ namespace PortablePersonality.Client
 
 
       protected static Config m_instance = null;
+      protected static readonly object m_instanceLock = new object();
 
       /// <summary>
       /// Runs once, from Instance; throws FileNotFoundException when the template is missing, after
@@ -139,26 +140,30 @@ namespace PortablePersonality.Client
 
       /// <summary>
       /// Finalizer order is not fixed, so the event log may already be finalized by the time this
-      /// runs.
+      /// runs; it is null when the constructor threw before setting it.
       /// </summary>
       ~Config()
       {
-         m_eventLog.Close();
+         if (m_eventLog != null)
+            m_eventLog.Close();
       }
 
       /// <summary>
-      /// Not locked: two threads arriving first can each build a Config and run the setup twice.
+      /// Locked, so threads arriving first build one Config and run the setup once.
       /// </summary>
       public static Config Instance
       {
          get
          {
-            if (m_instance == null)
+            lock (m_instanceLock)
             {
-               m_instance = new Config();
-            }
+               if (m_instance == null)
+               {
+                  m_instance = new Config();
+               }
 
-            return m_instance;
+               return m_instance;
+            }
          }
       }
 

@@ -134,18 +134,19 @@ namespace PortablePersonality.Client
 
         public void StoreFile( System.IO.Stream fileContent, string path )
         {
-            System.IO.FileStream fileStream = new System.IO.FileStream( path, System.IO.FileMode.Create );
-            while ( fileContent.Position != fileContent.Length )
-                fileStream.WriteByte( (byte) fileContent.ReadByte() );
-
-            fileStream.Close();
+            using ( System.IO.FileStream fileStream = new System.IO.FileStream( path, System.IO.FileMode.Create ) )
+            {
+                while ( fileContent.Position != fileContent.Length )
+                    fileStream.WriteByte( (byte) fileContent.ReadByte() );
+            }
         }
 
         public void StoreFile( string fileContent, string path )
         {
-            System.IO.StreamWriter sr = new System.IO.StreamWriter( path );
-            sr.Write( fileContent );
-            sr.Close();
+            using ( System.IO.StreamWriter sr = new System.IO.StreamWriter( path ) )
+            {
+                sr.Write( fileContent );
+            }
         }
     }
 

@@ -145,45 +145,51 @@ namespace PortablePersonality.Client
             Config.Instance.LogInfo( msg );
 
             List<ClientInfo> tmp = null;
-            if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmp ) )
+            lock ( m_dictClientInfos )
             {
-                if ( !tmp.Contains( clientWhere ) )
-                    tmp.Add( clientWhere );
-            }
-            else
-            {
-                m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>( new ClientInfo[] { clientWhere } );
+                if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmp ) )
+                {
+                    if ( !tmp.Contains( clientWhere ) )
+                        tmp.Add( clientWhere );
+                }
+                else
+                {
+                    m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>( new ClientInfo[] { clientWhere } );
+                }
             }
         }
 
         public void Callback_OnEvent_Synchronized( ClientInfo clientWith, ProfileInfo[] recvProfileInfos, ProfileInfo[] sentProfileInfos )
         {
-            // write down informations regarding "clientInfo" for all "recvProfileInfos"
-            List<ClientInfo> tmpClientInfos = null;
-            foreach ( ProfileInfo profileInfo in recvProfileInfos )
+            lock ( m_dictClientInfos )
             {
-                if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmpClientInfos ) )
+                // write down informations regarding "clientInfo" for all "recvProfileInfos"
+                List<ClientInfo> tmpClientInfos = null;
+                foreach ( ProfileInfo profileInfo in recvProfileInfos )
                 {
-                    if ( !tmpClientInfos.Contains( clientWith ) )
-                        tmpClientInfos.Add( clientWith );
+                    if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmpClientInfos ) )
+                    {
+                        if ( !tmpClientInfos.Contains( clientWith ) )
+                            tmpClientInfos.Add( clientWith );
+                    }
+                    else
+                    {
+                        m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>( new ClientInfo[] { clientWith } );
+                    }
                 }
-                else
-                {
-                    m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>( new ClientInfo[] { clientWith } );
-                }
-            }
 
-            // write down informations regarding "clientInfo" for all "sentProfileInfos"
-            foreach ( ProfileInfo profileInfo in sentProfileInfos )
-            {
-                if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmpClientInfos ) )
+                // write down informations regarding "clientInfo" for all "sentProfileInfos"
+                foreach ( ProfileInfo profileInfo in sentProfileInfos )
                 {
-                    if ( !tmpClientInfos.Contains( clientWith ) )
-                        tmpClientInfos.Add( clientWith );
-                }
-                else
-                {
-                    m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>( new ClientInfo[] { clientWith } );
+                    if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmpClientInfos ) )
+                    {
+                        if ( !tmpClientInfos.Contains( clientWith ) )
+                            tmpClientInfos.Add( clientWith );
+                    }
+                    else
+                    {
+                        m_dictClientInfos[profileInfo.AccountName] = new List<ClientInfo>( new ClientInfo[] { clientWith } );
+                    }
                 }
             }
 
@@ -297,11 +303,14 @@ namespace PortablePersonality.Client
 
 
                     // get client infos //
-                    if ( m_dictLocalProfiles.Count > 0 )
+                    lock ( m_dictLocalProfiles )
                     {
-                        List<string> temp = new List<string>( m_dictLocalProfiles.Count );
-                        temp.AddRange( m_dictLocalProfiles.Keys );
-                        RefreshClientInfo( temp.ToArray() );
+                        if ( m_dictLocalProfiles.Count > 0 )
+                        {
+                            List<string> temp = new List<string>( m_dictLocalProfiles.Count );
+                            temp.AddRange( m_dictLocalProfiles.Keys );
+                            RefreshClientInfo( temp.ToArray() );
+                        }
                     }
                 }
             }
@@ -337,19 +346,22 @@ namespace PortablePersonality.Client
             try
             {
                 List<ClientInfo> clients = null;
-                if ( m_dictClientInfos.TryGetValue( username, out clients ) )
+                lock ( m_dictClientInfos )
                 {
-                    // recipient has received music information already
-                    // --> relay service offer
-                    foreach ( ClientInfo client in clients )
+                    if ( m_dictClientInfos.TryGetValue( username, out clients ) )
                     {
-                        P2Api.Instance.RelayServiceUri( client.GUID,
-                                                        Config.SERVICE_NAME_FOR_P2,
-                                                        Config.SERVICE_DESCRIPTION_FOR_P2,
-                                                        Config.PUBLISHER_FOR_P2,
-                                                        new System.Uri( fullServicePath ),
-                                                        Config.LABEL_FOR_P2,
-                                                        Config.Instance.Icon );
+                        // recipient has received music information already
+                        // --> relay service offer
+                        foreach ( ClientInfo client in clients )
+                        {
+                            P2Api.Instance.RelayServiceUri( client.GUID,
+                                                            Config.SERVICE_NAME_FOR_P2,
+                                                            Config.SERVICE_DESCRIPTION_FOR_P2,
+                                                            Config.PUBLISHER_FOR_P2,
+                                                            new System.Uri( fullServicePath ),
+                                                            Config.LABEL_FOR_P2,
+                                                            Config.Instance.Icon );
+                        }
                     }
                 }
             }
