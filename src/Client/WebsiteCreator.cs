@@ -1,7 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using MyGoogle.GData.YouTube;
+using Google.GData.YouTube;
 using PortablePersonality.Client.Winamp;
 using PortablePersonality.Protocol;
 using XTemplate;

@@ -1,4 +1,4 @@
-using MyGoogle.GData.YouTube;
+using Google.GData.YouTube;
 
 namespace PortablePersonality.Client
 {

@@ -15,7 +15,7 @@ namespace Google.GData.Client
     }
 }
 
-namespace MyGoogle.GData.YouTube
+namespace Google.GData.YouTube
 {
     public enum YouTubeFeedType
     {
