@@ -144,13 +144,13 @@ namespace PortablePersonality.Client
             string msg = "Profile " + profileInfo.AccountName + " was distributed to \"" + clientWhere.FriendlyName + "\"";
             Config.Instance.LogInfo( msg );
 
-            List<ClientInfo> tmp = null;
+            List<ClientInfo> clients = null;
             lock ( m_dictClientInfos )
             {
-                if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out tmp ) )
+                if ( m_dictClientInfos.TryGetValue( profileInfo.AccountName, out clients ) )
                 {
-                    if ( !tmp.Contains( clientWhere ) )
-                        tmp.Add( clientWhere );
+                    if ( !clients.Contains( clientWhere ) )
+                        clients.Add( clientWhere );
                 }
                 else
                 {
@@ -307,9 +307,9 @@ namespace PortablePersonality.Client
                     {
                         if ( m_dictLocalProfiles.Count > 0 )
                         {
-                            List<string> temp = new List<string>( m_dictLocalProfiles.Count );
-                            temp.AddRange( m_dictLocalProfiles.Keys );
-                            RefreshClientInfo( temp.ToArray() );
+                            List<string> accountNames = new List<string>( m_dictLocalProfiles.Count );
+                            accountNames.AddRange( m_dictLocalProfiles.Keys );
+                            RefreshClientInfo( accountNames.ToArray() );
                         }
                     }
                 }
