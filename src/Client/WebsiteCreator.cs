@@ -5,8 +5,6 @@ using Google.GData.YouTube;
 using PortablePersonality.Client.Winamp;
 using PortablePersonality.Protocol;
 using XTemplate;
-using AsyncCallback = System.AsyncCallback;
-using IAsyncResult = System.IAsyncResult;
 
 namespace PortablePersonality.Client
 {
@@ -50,25 +48,25 @@ namespace PortablePersonality.Client
                 parser.AddObject( "img_width", "65" );
 
                 // fill fields
-                int count2 = 0;
+                int movieIndex = 0;
                 foreach ( YouTubeEntry youtube in videoEntries )
                 {
-                    parser.AddFieldToLoop( "movies", count2.ToString(), "link_src", youtube.MediaRssGroup.MediaRssPlayer.Url );
+                    parser.AddFieldToLoop( "movies", movieIndex.ToString(), "link_src", youtube.MediaRssGroup.MediaRssPlayer.Url );
                     if ( 0 < youtube.MediaRssGroup.MediaRssThumbnails.Count )
                     {
-                        parser.AddFieldToLoop( "movies", count2.ToString(), "img_src", youtube.MediaRssGroup.MediaRssThumbnails[0].Url );
+                        parser.AddFieldToLoop( "movies", movieIndex.ToString(), "img_src", youtube.MediaRssGroup.MediaRssThumbnails[0].Url );
                     }
 
-                    parser.AddFieldToLoop( "movies", count2.ToString(), "movie_title", youtube.MediaRssGroup.MediaRssTitle.Value );
-                    parser.AddFieldToLoop( "movies", count2.ToString(), "description", youtube.MediaRssGroup.MediaRssDescription.Value );
+                    parser.AddFieldToLoop( "movies", movieIndex.ToString(), "movie_title", youtube.MediaRssGroup.MediaRssTitle.Value );
+                    parser.AddFieldToLoop( "movies", movieIndex.ToString(), "description", youtube.MediaRssGroup.MediaRssDescription.Value );
                     string shortDesc = youtube.MediaRssGroup.MediaRssDescription.Value;
                     if ( shortDesc.Length > 48 )
                     {
                         shortDesc = shortDesc.Substring( 0, 48 ) + "...";
                     }
-                    parser.AddFieldToLoop( "movies", count2.ToString(), "short_description", shortDesc );
+                    parser.AddFieldToLoop( "movies", movieIndex.ToString(), "short_description", shortDesc );
 
-                    count2++;
+                    movieIndex++;
                 }
 
                 string output = parser.Parse();
