@@ -132,7 +132,6 @@ namespace PortablePersonality.Client
          }
 
          Assembly assembly = Assembly.GetExecutingAssembly();
-         string[] names = assembly.GetManifestResourceNames();
          // Null when no resource has this exact name; the name must match the default namespace
          // plus the resource folder and file name.
          m_iconStream = assembly.GetManifestResourceStream("PortablePersonality.Resources.YouTubeIcon.png");
